@@ -1,0 +1,17 @@
+using System;
+using System.IO;
+
+static class Temp {
+    public static string Folder() {
+        string path = Path.Combine(Path.GetTempPath(), "godzilla-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    public static string File(string folder, string relative, string text) {
+        string path = Path.Combine(folder, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        System.IO.File.WriteAllText(path, text);
+        return path;
+    }
+}
