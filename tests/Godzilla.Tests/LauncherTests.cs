@@ -79,3 +79,17 @@ public class DisplayModesTests {
         Assert.Equal(new[] { "3840 × 2160", "2560 × 1440", "1920 × 1080", "1600 × 900", "1280 × 720" }, DisplayModes.Read(false));
     }
 }
+
+public class FullscreenModesTests {
+    [Fact]
+    public void FullscreenModesAreFilteredWithoutRepeatsWidestFirst() {
+        try {
+            Environment.SetEnvironmentVariable("USER32_DISPLAY_MODES", "1280x720x32 1024x768x32 2560x1440x16 1920x1080x32 1280x720x32 2560x1440x32");
+            Assert.Equal(new[] { "2560 × 1440", "1920 × 1080", "1280 × 720" }, DisplayModes.Read(true));
+            Environment.SetEnvironmentVariable("USER32_DISPLAY_MODES", "");
+            Assert.Equal(new[] { "1920 × 1080" }, DisplayModes.Read(true));
+        } finally {
+            Environment.SetEnvironmentVariable("USER32_DISPLAY_MODES", null);
+        }
+    }
+}
