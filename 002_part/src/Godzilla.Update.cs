@@ -161,7 +161,7 @@ public static class ReleaseUpdater
     {
         if (!Managed(relative)) throw new InvalidDataException("Unmanaged update path.");
         string full = Path.GetFullPath(Path.Combine(root, relative));
-        if (!full.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Path escapes installation.");
+        if (!full.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Path escapes installation.");
         NoLinks(full);
         return full;
     }
