@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 
 static class Temp {
     public static string Folder() {
@@ -13,5 +14,11 @@ static class Temp {
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         System.IO.File.WriteAllText(path, text);
         return path;
+    }
+
+    public static string Sha256(byte[] data) {
+        using (SHA256 sha = SHA256.Create()) {
+            return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+        }
     }
 }
