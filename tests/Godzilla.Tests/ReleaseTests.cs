@@ -39,8 +39,8 @@ static class Updates {
             Temp.File(stage, name, name + " " + version);
         }
         ReleaseUpdater.Write(Path.Combine(stage, "version.json"), new ReleaseVersion {version = written ?? version});
-        UpdateFile[] files = names.Concat(new[] {"version.json"}).Select(name => Path.Combine(stage, name))
-            .Select(path => new UpdateFile {path = path.Substring(stage.Length + 1), sha256 = ReleaseUpdater.Hash(path), bytes = new FileInfo(path).Length}).ToArray();
+        UpdateFile[] files = names.Concat(new[] {"version.json"})
+            .Select(name => new UpdateFile {path = name, sha256 = ReleaseUpdater.Hash(Path.Combine(stage, name)), bytes = new FileInfo(Path.Combine(stage, name)).Length}).ToArray();
         ReleaseUpdater.Write(Path.Combine(stage, "update-manifest.json"), new UpdateManifest {product = ReleaseUpdater.Product, version = version, files = files});
         return stage;
     }
