@@ -49,6 +49,7 @@ public class GodzillaLauncher : Window {
     readonly TitleArt art;
     string code;
     TextBlock status;
+    Button play;
 
     [STAThread]
     public static void Main() {
@@ -107,11 +108,11 @@ public class GodzillaLauncher : Window {
             preferences.Height = int.Parse(size[1]);
             Save();
         });
-        Button play = new Button {Content = T("Play", "Jogar"), Margin = new Thickness(0, 24, 0, 0), Padding = new Thickness(8)};
+        play = new Button {Content = T("Play", "Jogar"), Margin = new Thickness(0, 24, 0, 0), Padding = new Thickness(8), IsEnabled = play == null || play.IsEnabled};
         if (art != null) {
             play.Background = new ImageBrush(art.Cursor);
         }
-        play.Click += (sender, e) => Play(play);
+        play.Click += (sender, e) => Play();
         Button check = new Button {Content = T("Check for updates", "Procurar atualizações"), Margin = new Thickness(0, 8, 0, 0)};
         check.Click += (sender, e) => Check(panel, check);
         status = new TextBlock {Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 0)};
@@ -137,7 +138,7 @@ public class GodzillaLauncher : Window {
         }
     }
 
-    async void Play(Button play) {
+    async void Play() {
         play.IsEnabled = false;
         try {
             Process game = await Task.Run(() => StartGame());
