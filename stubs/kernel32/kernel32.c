@@ -1,6 +1,7 @@
 /* Plain stand-in for the resource update of Windows' kernel32.dll, for the tests off Windows: it edits no executable.
    BeginUpdateResourceW opens a handle for an existing file, UpdateResource keeps a copy of each resource under its
    numeric type and name, and EndUpdateResource writes them, unless discarded, to <file>.resources/<type>-<name>. */
+#include <iconv.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -12,22 +13,19 @@ struct update { char *file; struct resource *first; };
 
 void *BeginUpdateResourceW(const uint16_t *file, int deleteExisting)
 {
-    size_t length = 0, at = 0;
+    size_t length = 0, left, room;
+    iconv_t utf8 = iconv_open("UTF-8", "UTF-16LE");
     struct update *update;
     struct stat status;
-    char *path;
+    char *path, *in = (char *)file, *out;
     (void)deleteExisting;
     while (file[length]) length++;
-    path = malloc(length * 3 + 1);
-    for (size_t i = 0; i < length; i++) {
-        uint32_t c = file[i];
-        if (c >= 0xD800 && c < 0xDC00 && i + 1 < length) c = 0x10000 + ((c - 0xD800) << 10) + (file[++i] - 0xDC00);
-        if (c < 0x80) path[at++] = (char)c;
-        else if (c < 0x800) { path[at++] = (char)(0xC0 | c >> 6); path[at++] = (char)(0x80 | (c & 0x3F)); }
-        else if (c < 0x10000) { path[at++] = (char)(0xE0 | c >> 12); path[at++] = (char)(0x80 | (c >> 6 & 0x3F)); path[at++] = (char)(0x80 | (c & 0x3F)); }
-        else { path[at++] = (char)(0xF0 | c >> 18); path[at++] = (char)(0x80 | (c >> 12 & 0x3F)); path[at++] = (char)(0x80 | (c >> 6 & 0x3F)); path[at++] = (char)(0x80 | (c & 0x3F)); }
-    }
-    path[at] = 0;
+    left = length * 2;
+    room = length * 3;
+    path = out = malloc(room + 1);
+    iconv(utf8, &in, &left, &out, &room);
+    iconv_close(utf8);
+    *out = 0;
     if (stat(path, &status) != 0 || !S_ISREG(status.st_mode)) { free(path); return NULL; }
     update = calloc(1, sizeof *update);
     update->file = path;
