@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 public class LauncherLanguagesTests {
@@ -33,6 +34,10 @@ public class LauncherLanguagesTests {
         Assert.Equal(20, LauncherLanguages.SystemGameId("es-AR"));
         Assert.Equal(0, LauncherLanguages.SystemGameId("ja-JP"));
         Assert.Equal(1, LauncherLanguages.SystemGameId("ko-KR"));
+        // The game takes PS4 system language ids: German 4, Italian 5; the game language list holds the same ids.
+        Assert.Equal(4, LauncherLanguages.SystemGameId("de-DE"));
+        Assert.Equal(5, LauncherLanguages.SystemGameId("it-IT"));
+        Assert.Equal(LauncherLanguages.GameIds, LauncherLanguages.Codes.Skip(1).Select(LauncherLanguages.SystemGameId));
     }
 }
 

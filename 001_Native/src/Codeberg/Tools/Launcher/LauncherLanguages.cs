@@ -116,7 +116,7 @@ Collected data|Données collectées|Gesammelte Daten|Dati raccolti|Datos recopil
 ";
     public static readonly string[] Codes = { "auto", "pt-BR", "en", "fr", "de", "it", "es-ES", "es-419", "ja" };
     public static readonly string[] Names = { "Automatic (Windows)", "Português (Brasil)", "English", "Français", "Deutsch", "Italiano", "Español (España)", "Español (Latinoamérica)", "日本語" };
-    public static readonly int[] GameIds = { 17, 1, 2, 5, 4, 3, 20, 0 };
+    public static readonly int[] GameIds = { 17, 1, 2, 4, 5, 3, 20, 0 };
     public static readonly string[] Suffixes = { "bp", "en", "fr", "de", "it", "es", "ns", "" };
     public static readonly string[] GameNames = { "Português (Brasil)", "English", "Français", "Deutsch", "Italiano", "Español (España)", "Español (Latinoamérica)", "日本語" };
     public static readonly HashSet<string> Missing = new HashSet<string>();
@@ -143,8 +143,8 @@ Collected data|Données collectées|Gesammelte Daten|Dati raccolti|Datos recopil
         string code = Resolve("auto", system);
         return code == "pt-BR" ? 17
              : code == "fr" ? 2
-             : code == "de" ? 5
-             : code == "it" ? 4
+             : code == "de" ? 4
+             : code == "it" ? 5
              : code == "es-ES" ? 3
              : code == "es-419" ? 20
              : code == "ja" ? 0
