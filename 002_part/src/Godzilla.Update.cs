@@ -343,8 +343,8 @@ public static class OwnerIcon
                 foreach (int resource in new[] { 1, 32512 })
                     if (!UpdateResource(handle, (IntPtr)14, (IntPtr)resource, 0, group, (uint)group.Length)) throw new IOException("Icon group update failed.");
             }
+            committed = true; // EndUpdateResource frees the handle whether or not the write succeeds.
             if (!EndUpdateResource(handle, false)) throw new IOException("Icon commit failed.");
-            committed = true;
         }
         finally { if (!committed) EndUpdateResource(handle, true); }
     }

@@ -44,5 +44,11 @@ public class OwnerIconTests {
             }
         }
         Assert.False(Directory.Exists(Path.Combine(root, "Godzilla.Update.exe.resources")));
+        // An exe whose resources cannot be written keeps its own, and the exes after it still get theirs.
+        Temp.File(root, "Godzilla.Update.exe", "updater");
+        Temp.File(root, "Godzilla.Update.exe.resources", "not a folder");
+        File.Delete(Path.Combine(root, "gzport.exe.resources", "14-1"));
+        updater::OwnerIcon.Restore(root);
+        Assert.True(File.Exists(Path.Combine(root, "gzport.exe.resources", "14-1")));
     }
 }
