@@ -73,9 +73,8 @@ public static class ReleaseUpdater
             if (release.draft || (release.prerelease && feed.channel == "stable")) continue;
             Version version;
             if (!Version.TryParse((release.tag_name ?? "").TrimStart('v'), out version) || version <= current) continue;
-            var release1 = (release.assets ?? new ReleaseAsset[0]).FirstOrDefault(x => Regex.IsMatch(x.name ?? "", @"\AGodzilla-Windows(-[0-9.]+)?\.zip\z"));
-            if (release1 == null) release1 = (release.assets ?? new ReleaseAsset[0]).FirstOrDefault(x => x.name == LegacyAssetName);
-            var asset = release1;
+            var asset = (release.assets ?? new ReleaseAsset[0]).FirstOrDefault(x => Regex.IsMatch(x.name ?? "", @"\AGodzilla-Windows(-[0-9.]+)?\.zip\z"));
+            if (asset == null) asset = (release.assets ?? new ReleaseAsset[0]).FirstOrDefault(x => x.name == LegacyAssetName);
             if (asset == null || asset.size <= 0 || asset.size > MaxArchive || !Regex.IsMatch(asset.digest ?? "", @"\Asha256:[0-9a-fA-F]{64}\z")) continue;
             var uri = new Uri(asset.browser_download_url);
             if (uri.Scheme != "https" || uri.Host != "github.com" || !uri.AbsolutePath.StartsWith("/" + feed.repository + "/releases/download/", StringComparison.Ordinal))
@@ -270,12 +269,12 @@ public static class PromptArtworkUpdate
             var header = reader.ReadBytes(32);
             if (header.Length != 32 || U(header, 0) != 0x646461u || U(header, 4) != 4 || U(header, 12) != 32 || U(header, 20) != input.Length || U(header, 16) > 100000)
                 throw new InvalidDataException("Unsupported game archive.");
-            var tableBytes = U(header, 8);
+            var tableOffset = U(header, 8);
             var tableCount = U(header, 16);
-            if ((long)(tableBytes + 32UL * tableCount) > input.Length) throw new InvalidDataException("Archive table outside file.");
+            if ((long)(tableOffset + 32UL * tableCount) > input.Length) throw new InvalidDataException("Archive table outside file.");
             for (uint i = 0; i < tableCount; i++)
             {
-                input.Position = tableBytes + 32L * i;
+                input.Position = tableOffset + 32L * i;
                 var item = reader.ReadBytes(32);
                 var offset = U(item, 0); var size = U(item, 4); var nameOffset = U(item, 16);
                 if ((long)offset + size > input.Length || nameOffset >= offset || size > 1048576) continue;
@@ -295,17 +294,17 @@ public static class PromptArtworkUpdate
         }
         if (found == null || found.Length < 32 || U(found, 0) != 0x535A4Cu || found[6] != 8) throw new InvalidDataException("Missing native artwork identity.");
 
-        var pitch = (int)U(found, 8); var dataStart = (int)U(found, 12);
+        var control = (int)U(found, 8); var dataStart = (int)U(found, 12);
         var outputSize = (int)U(found, 16); var dataEnd = (int)U(found, 20);
-        var mipCount = found[5]; var minimumMatch = found[25];
-        if (mipCount < 1 || mipCount > 15 || minimumMatch < 1 || pitch < 32 || dataStart < pitch || dataEnd != found.Length || dataStart > dataEnd || outputSize < 0x40000 || outputSize > 0x100000)
+        var distanceBits = found[5]; var minimumMatch = found[25];
+        if (distanceBits < 1 || distanceBits > 15 || minimumMatch < 1 || control < 32 || dataStart < control || dataEnd != found.Length || dataStart > dataEnd || outputSize < 0x40000 || outputSize > 0x100000)
             throw new InvalidDataException("Invalid compressed artwork.");
         var rgba = new byte[outputSize];
-        int source = dataStart, target = 0, mask = (1 << mipCount) - 1;
+        int source = dataStart, target = 0, mask = (1 << distanceBits) - 1;
         while (target < rgba.Length)
         {
-            if (pitch + 2 > dataStart) throw new InvalidDataException("Truncated artwork flags.");
-            var flags = BitConverter.ToUInt16(found, pitch); pitch += 2;
+            if (control + 2 > dataStart) throw new InvalidDataException("Truncated artwork flags.");
+            var flags = BitConverter.ToUInt16(found, control); control += 2;
             for (int bit = 0; bit < 16 && target < rgba.Length; bit++)
             {
                 if ((flags & (1 << bit)) != 0)
@@ -314,14 +313,14 @@ public static class PromptArtworkUpdate
                     rgba[target++] = found[source++];
                     continue;
                 }
-                if (pitch + 2 > dataStart) throw new InvalidDataException("Truncated artwork reference.");
-                var reference = BitConverter.ToUInt16(found, pitch); pitch += 2;
-                int length = (reference & mask) + minimumMatch, distance = reference >> mipCount;
+                if (control + 2 > dataStart) throw new InvalidDataException("Truncated artwork reference.");
+                var reference = BitConverter.ToUInt16(found, control); control += 2;
+                int length = (reference & mask) + minimumMatch, distance = reference >> distanceBits;
                 if (distance < 1 || distance > target || length > rgba.Length - target) throw new InvalidDataException("Invalid artwork reference.");
                 for (int i = 0; i < length; i++) { rgba[target] = rgba[target - distance]; target++; }
             }
         }
-        if (pitch != dataStart || source != dataEnd || Hash(rgba) != expected)
+        if (control != dataStart || source != dataEnd || Hash(rgba) != expected)
             throw new InvalidDataException("Native artwork identity changed.");
 
         var ordered = new byte[0x40000]; // 256px level, reordered from Morton blocks into rows.
@@ -364,9 +363,8 @@ public static class PromptArtworkUpdate
         }
         if (patch.format != 1 || patch.inputBytes <= 0 || patch.inputBytes > Limit || patch.outputBytes < patch.inputBytes ||
             patch.outputBytes > Limit || patch.writes == null || patch.writes.Length > 50000) throw new InvalidDataException("Invalid artwork patch.");
-        var actualHash = actualHashBefore;
-        if (actualHash == patch.outputSha256) return false;
-        if (before.Length != patch.inputBytes || actualHash != patch.inputSha256) throw new InvalidDataException("Artwork source differs from the supported version.");
+        if (actualHashBefore == patch.outputSha256) return false;
+        if (before.Length != patch.inputBytes || actualHashBefore != patch.inputSha256) throw new InvalidDataException("Artwork source differs from the supported version.");
         var after = new byte[patch.outputBytes];
         Buffer.BlockCopy(before, 0, after, 0, before.Length);
         long previousEnd = 0;
