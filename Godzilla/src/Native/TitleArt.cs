@@ -30,7 +30,7 @@ public class TitleArt {
                     }
                     byte[] pac = File.ReadAllBytes(source);
                     return new TitleArt {
-                        Background = Picture(Picture(Entry(pac, "tit_back1.dds"), 1920, 1080, false)),
+                        Background = Source(Picture(Entry(pac, "tit_back1.dds"), 1920, 1080, false)),
                         Logo = Trim(Picture(Entry(pac, "tit_titlelogo_EN.dds"), 2048, 512, true)),
                         Cursor = Bar(Picture(Entry(pac, "main_cursor.dds"), 256, 256, true))
                     };
@@ -151,33 +151,33 @@ public class TitleArt {
             throw new InvalidDataException();
         }
         int size = alpha ? 16 : 8;
-        int rows = (width + 3) / 4;
-        int columns = (height + 3) / 4;
-        int data_rows = (rows + 7) / 8 * 8;
+        int columns = (width + 3) / 4;
+        int rows = (height + 3) / 4;
         int data_columns = (columns + 7) / 8 * 8;
+        int data_rows = (rows + 7) / 8 * 8;
         int table = phyre.Length - data_rows * data_columns * size;
         if (table < 0 || table > 16384) {
             throw new InvalidDataException();
         }
         byte[] result = new byte[width * height * 4];
         byte[] colors = new byte[16];
-        byte[] alphabet = new byte[8];
-        for (int block_y = 0; block_y < columns; block_y++) {
-            for (int block_x = 0; block_x < rows; block_x++) {
+        byte[] alphas = new byte[8];
+        for (int block_y = 0; block_y < rows; block_y++) {
+            for (int block_x = 0; block_x < columns; block_x++) {
                 int entry = 0;
                 for (int bit = 0; bit < 3; bit++) {
                     entry |= ((block_x >> bit) & 1) << (2 * bit);
                     entry |= ((block_y >> bit) & 1) << (2 * bit + 1);
                 }
-                int b = table + ((block_y / 8 * (data_rows / 8) + block_x / 8) * 64 + entry) * size;
+                int b = table + ((block_y / 8 * (data_columns / 8) + block_x / 8) * 64 + entry) * size;
                 ulong alpha_bits = 0;
                 if (alpha) {
-                    alphabet[0] = phyre[b];
-                    alphabet[1] = phyre[b + 1];
+                    alphas[0] = phyre[b];
+                    alphas[1] = phyre[b + 1];
                     for (int shade = 2; shade < 8; shade++) {
-                        alphabet[shade] = alphabet[0] > alphabet[1]
-                            ? (byte)(((8 - shade) * alphabet[0] + (shade - 1) * alphabet[1]) / 7)
-                            : (shade < 6 ? (byte)(((6 - shade) * alphabet[0] + (shade - 1) * alphabet[1]) / 5) : (shade == 6 ? (byte)0 : (byte)255));
+                        alphas[shade] = alphas[0] > alphas[1]
+                            ? (byte)(((8 - shade) * alphas[0] + (shade - 1) * alphas[1]) / 7)
+                            : (shade < 6 ? (byte)(((6 - shade) * alphas[0] + (shade - 1) * alphas[1]) / 5) : (shade == 6 ? (byte)0 : (byte)255));
                     }
                     for (int i = 0; i < 6; i++) {
                         alpha_bits |= ((ulong)phyre[b + 2 + i]) << (8 * i);
@@ -207,7 +207,7 @@ public class TitleArt {
                     result[output] = colors[color * 4 + 2];
                     result[output + 1] = colors[color * 4 + 1];
                     result[output + 2] = colors[color * 4];
-                    result[output + 3] = alpha ? alphabet[(int)((alpha_bits >> (3 * pixel)) & 7)] : colors[color * 4 + 3];
+                    result[output + 3] = alpha ? alphas[(int)((alpha_bits >> (3 * pixel)) & 7)] : colors[color * 4 + 3];
                 }
             }
         }
@@ -239,7 +239,7 @@ public class TitleArt {
         return result;
     }
 
-    private static BitmapSource Picture(Raw raw) {
+    private static BitmapSource Source(Raw raw) {
         return Source(raw.Data, raw.Width, raw.Height);
     }
 
