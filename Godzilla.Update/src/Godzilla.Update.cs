@@ -21,18 +21,15 @@ public static class GodzillaUpdater
     public static int Main(string[] args)
     {
         if (args.Length != 2 || args[0] != "--apply") return 2;
-        string rootForCleanup = null;
         try
         {
             UpdateJob job = ReleaseUpdater.Read<UpdateJob>(args[1]);
-            string root = Path.GetFullPath(job.root); rootForCleanup = root;
+            string root = Path.GetFullPath(job.root);
             try
             {
                 using (Process parent = Process.GetProcessById(job.parent))
                 {
-                    DateTime started = parent.StartTime;
-                    DateTime startedUtc = started.ToUniversalTime();
-                    if (startedUtc.Ticks != job.started ||
+                    if (parent.StartTime.ToUniversalTime().Ticks != job.started ||
                         !string.Equals(parent.MainModule.FileName, Path.Combine(root, "Godzilla.exe"), StringComparison.OrdinalIgnoreCase))
                         throw new IOException("Launcher identity changed.");
                     if (!parent.WaitForExit(30000)) throw new IOException("Launcher is still open.");
@@ -112,13 +109,12 @@ public static class ReleaseUpdater
         using (Client client = Network())
             body = client.DownloadString("https://api.github.com/repos/" + feed.repository + "/releases?per_page=20");
         RemoteRelease[] releases = Json().Deserialize<RemoteRelease[]>(body);
-        Version remote; Version newer = Version.Parse(Current(root).version); UpdateOffer best = null;
+        Version remote; Version current = Version.Parse(Current(root).version); UpdateOffer best = null;
         foreach (RemoteRelease release in releases ?? new RemoteRelease[0])
         {
             if (release.draft || (release.prerelease && feed.channel == "stable") ||
-                !Version.TryParse((release.tag_name ?? "").TrimStart('v'), out remote) || remote <= newer) continue;
-            ReleaseAsset asset;
-            asset = (release.assets ?? new ReleaseAsset[0]).FirstOrDefault(x => Regex.IsMatch(x.name ?? "", @"\AGodzilla-Windows(-[0-9.]+)?\.zip\z"));
+                !Version.TryParse((release.tag_name ?? "").TrimStart('v'), out remote) || remote <= current) continue;
+            ReleaseAsset asset = (release.assets ?? new ReleaseAsset[0]).FirstOrDefault(x => Regex.IsMatch(x.name ?? "", @"\AGodzilla-Windows(-[0-9.]+)?\.zip\z"));
             if (asset == null) asset = (release.assets ?? new ReleaseAsset[0]).FirstOrDefault(x => x.name == LegacyAssetName);
             if (asset == null || asset.size <= 0 || asset.size > MaxArchive ||
                 !Regex.IsMatch(asset.digest ?? "", @"\Asha256:[0-9a-fA-F]{64}\z")) continue;
