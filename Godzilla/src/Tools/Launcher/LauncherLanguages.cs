@@ -140,15 +140,7 @@ Collected data|Données collectées|Gesammelte Daten|Dati raccolti|Datos recopil
     /// <summary>Returns the nearest supported game language for the OS language.</summary>
     public static int SystemGameId(string system)
     {
-        string code = Resolve("auto", system);
-        return code == "pt-BR" ? 17
-             : code == "fr" ? 2
-             : code == "de" ? 4
-             : code == "it" ? 5
-             : code == "es-ES" ? 3
-             : code == "es-419" ? 20
-             : code == "ja" ? 0
-             : 1;
+        return GameIds[Array.IndexOf(Codes, Resolve("auto", system)) - 1];
     }
 
     /// <summary>Keeps Brazilian Portuguese as the source and uses English for untranslated rows.</summary>
