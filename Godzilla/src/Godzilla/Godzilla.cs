@@ -206,7 +206,7 @@ public class GodzillaLauncher : Window {
             using (Process self = Process.GetCurrentProcess()) {
                 ReleaseUpdater.Write(job, new UpdateJob {root = installation.Root, stage = stage, parent = self.Id, started = self.StartTime.ToUniversalTime().Ticks});
             }
-            Process.Start(new ProcessStartInfo(Path.Combine(installation.Root, "Godzilla.Update.exe"), "--apply \"" + job + "\"") {WorkingDirectory = installation.Root});
+            Process.Start(new ProcessStartInfo(Path.Combine(stage, "Godzilla.Update.exe"), "--apply \"" + job + "\"") {WorkingDirectory = installation.Root});
             Close();
         } catch {
             status.Text = T("Could not update. Your saves were preserved.", "Não foi possível atualizar. Seus saves foram preservados.");
